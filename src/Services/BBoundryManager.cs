@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using BBoundry.Models;
@@ -134,7 +135,7 @@ public class BBoundryManager
     /// <summary>
     /// Hidden windows are left out, so they are not offered as snap targets.
     /// </summary>
-    public List<(double L, double T, double W, double H)> OtherBounds(BBoundryWindow except)
+    public List<(double left, double top, double width, double height)> OtherBounds(BBoundryWindow except)
     {
         List<(double, double, double, double)> list = new();
         foreach (BBoundryWindow w in _windows)
