@@ -791,6 +791,7 @@ public partial class BBoundryWindow : Window, INotifyPropertyChanged
         _itemDownPos = e.GetPosition(this);
         _itemDownVm = vm;
         _itemArmed = true;
+        e.Handled = true; // keep the press from DragSurface, which would drag the fence instead
     }
     private void Item_MouseMove(object sender, MouseEventArgs e)
     {
