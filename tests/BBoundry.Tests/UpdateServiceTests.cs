@@ -11,7 +11,7 @@ public class UpdateServiceTests : IDisposable
 {
     private readonly HttpListener _server = new();
     private readonly string _installer = $"bb-setup-{Guid.NewGuid():N}.cmd";
-    private string _feedVersion = "1.0.0";
+    private string _feedVersion = "1.0.0.0"; // the assembly's own version
 
     public UpdateServiceTests()
     {
