@@ -101,10 +101,10 @@ public class ItemMover
             try
             {
                 // Moving a folder to another volume throws IOException, so it falls back to copy
-                // and delete.
+                // and delete. Any other failure, such as a file in use, is passed on untouched.
                 Directory.Move(source, dest);
             }
-            catch (IOException)
+            catch (IOException) when (!string.Equals(Path.GetPathRoot(source), Path.GetPathRoot(dest), StringComparison.OrdinalIgnoreCase))
             {
                 // 다른 볼륨이면 복사 후 삭제.
                 CopyDirectory(source, dest);
