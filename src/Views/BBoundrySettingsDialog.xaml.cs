@@ -14,6 +14,7 @@ public partial class BBoundrySettingsDialog : Window
     /// those values back or refresh the panel. Setting TitleBox.Text below raises TextChanged.
     /// </summary>
     private bool _loading = true;
+    private bool _closing;
 
     private static readonly (string Key, string Label)[] Swatches =
     {
@@ -37,8 +38,9 @@ public partial class BBoundrySettingsDialog : Window
         _loading = false;
 
         // Every change is applied to the panel at once, so closing on focus loss has nothing left
-        // to commit.
-        Deactivated += (_, _) => Close();
+        // to commit. A window that is already closing deactivates too, and must not be closed again.
+        Closing += (_, _) => _closing = true;
+        Deactivated += (_, _) => { if (!_closing) Close(); };
     }
 
     private void BuildLevelButtons()
