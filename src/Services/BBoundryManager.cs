@@ -235,10 +235,10 @@ public class BBoundryManager
         _saveTimer.Start();
     }
 
-    public void SaveNow()
+    public bool SaveNow()
     {
         _saveTimer.Stop();
-        _storage.Save(State);
+        return _storage.Save(State);
     }
 
     public void ArrangeAll()
@@ -306,8 +306,8 @@ public class BBoundryManager
 
     public bool BackupLayout()
     {
-        SaveNow();
-        return _storage.BackupLayout();
+        // A failed save must not back up the older file as if it were the current layout.
+        return SaveNow() && _storage.BackupLayout();
     }
 
     public bool RestoreLayout()

@@ -45,7 +45,7 @@ public class StorageService
         }
     }
 
-    public void Save(AppState state)
+    public bool Save(AppState state)
     {
         try
         {
@@ -63,10 +63,12 @@ public class StorageService
             {
                 File.Move(temp, DataFile);
             }
+            return true;
         }
         catch
         {
-            // 저장 실패는 조용히 무시 (다음 변경 시 다시 저장됨).
+            // 저장 실패는 false로 알린다 (다음 변경 시 다시 저장됨).
+            return false;
         }
     }
 
