@@ -237,7 +237,7 @@ public partial class BBoundryWindow : Window, INotifyPropertyChanged
             // Every position change, including ones from other programs or the shell, is forced to
             // the bottom of the z-order, which keeps the fence behind normal windows.
             wp.hwndInsertAfter = NativeMethods.HWND_BOTTOM;
-            wp.flags = (wp.flags | 0x0010u) & ~0x0004u; // set SWP_NOACTIVATE, clear SWP_NOZORDER
+            wp.flags = (wp.flags | NativeMethods.SWP_NOACTIVATE) & ~0x0004u; // clear SWP_NOZORDER
             // _allowHide is true only during the synchronous Hide() inside QuickHide, so only that
             // hide keeps its hide flag.
             if (!_allowHide)
