@@ -175,8 +175,7 @@ public partial class App : Application
         {
             _rubber?.Hide();
             // 물리 픽셀 → WPF DIP 변환 (창 좌표는 DIP)
-            double scale = _scale;
-            _manager?.CreateFenceAt(x / scale, y / scale, w / scale, h / scale);
+            _manager?.CreateFenceAt(x / _scale, y / _scale, w / _scale, h / _scale);
         }));
         _hook.Install();
     }

@@ -75,8 +75,7 @@ public class BBoundryManager
             Height = 240
         };
         State.Fences.Add(data);
-        BBoundryWindow win = Spawn(data);
-        win.Activate();
+        Spawn(data).Activate();
         SaveSoon();
     }
 
@@ -92,8 +91,7 @@ public class BBoundryManager
             Height = Math.Max(120, height)
         };
         State.Fences.Add(data);
-        BBoundryWindow win = Spawn(data);
-        win.Activate();
+        Spawn(data).Activate();
         SaveSoon();
     }
 
@@ -116,8 +114,7 @@ public class BBoundryManager
             Height = 280
         };
         State.Fences.Add(data);
-        BBoundryWindow win = Spawn(data);
-        win.Activate();
+        Spawn(data).Activate();
         SaveSoon();
     }
 

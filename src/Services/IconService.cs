@@ -71,8 +71,7 @@ public static class IconService
             // 파일/폴더 존재 여부를 무시하고 경로 기준으로 아이콘을 뽑음.
             // (USEFILEATTRIBUTES는 어떤 프로그램이 해당 확장자를 여는지 모르면 기본 문서 아이콘만 반환)
             // 실제 파일/폴더면 USEFILEATTRIBUTES를 제거해 실제 아이콘을 가져옴.
-            bool exists = File.Exists(path) || Directory.Exists(path);
-            if (exists)
+            if (File.Exists(path) || Directory.Exists(path))
             {
                 flags &= ~SHGFI_USEFILEATTRIBUTES;
             }

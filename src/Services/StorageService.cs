@@ -33,8 +33,7 @@ public class StorageService
             }
             string json = File.ReadAllText(DataFile);
             // A JSON "null" file gives the default state, the same as a missing file.
-            AppState? state = JsonSerializer.Deserialize<AppState>(json, JsonOptions);
-            return state ?? CreateDefault();
+            return JsonSerializer.Deserialize<AppState>(json, JsonOptions) ?? CreateDefault();
         }
         catch
         {
