@@ -251,7 +251,7 @@ public partial class App : Application
         {
             Dispatcher.Invoke(() => _manager?.CreateFence());
         });
-        // ★ 폴더 포털: 폴더를 골라 실시간 미러 정리함을 만든다
+        // 폴더 포털: 폴더를 골라 실시간 미러 정리함을 만든다
         menu.Items.Add("📁 폴더 포털 만들기", null, (_, _) =>
         {
             Dispatcher.Invoke(() =>
@@ -317,7 +317,7 @@ public partial class App : Application
             Dispatcher.Invoke(() => _manager?.ArrangeAll());
         });
 
-        // ★ 모든 정리함에 일괄 적용
+        // 모든 정리함에 일괄 적용
         var iconLevelTop = new ToolStripMenuItem("전체 아이콘 크기");
         foreach (var lvl in new[] { ("1 (아주 작게)", 1), ("2 (작게)", 2), ("3 (보통)", 3), ("4 (크게)", 4), ("5 (아주 크게)", 5) })
         {
